@@ -23,7 +23,7 @@ namespace ITPLib
         {
             foreach (string line in command.Split('\n'))
             {
-                Run(line.Trim());
+                Run(line);
             }
         }
 
@@ -39,8 +39,9 @@ namespace ITPLib
             this.output.Clear();
         }
 
-        private void Run(string line)
+        private void Run(string command)
         {
+            string line = command.Trim();
             if (line.Length == 0)
             {
                 return;
@@ -61,7 +62,7 @@ namespace ITPLib
                 }
                 foreach (string scriptLine in lines)
                 {
-                    Run(scriptLine.Trim());
+                    Run(scriptLine);
                 }
             }
             else if (line == "isrunning")
