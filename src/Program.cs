@@ -161,9 +161,11 @@ namespace AutomateBWD
             string prevBuf;
             string result = "";
 
-
+            prevBuf = ItpGet();
             ItpExecuteCmd(cmd);
             ItpExecuteCmd(NL);
+            result = ItpGet();
+            recBuf = result.Split('\n');
         }
 
         public void ExecuteCommand(string cmd)
