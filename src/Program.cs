@@ -15,7 +15,7 @@ namespace AutomateBWD
         /// Runs on a worker thread so the COM constructor can be abandoned by Join's timeout
         /// instead of blocking the caller when the probe process hangs.
         /// </summary>
-        private void threadedITPHandel()
+        private void threadedITPHandle()
         {
             apiITP = new ITPLib.ApiItpClass();
         }
@@ -23,11 +23,11 @@ namespace AutomateBWD
         {
             if (apiITP == null)
             {
-                Thread cmdLine = new Thread(new ThreadStart(threadedITPHandel));
-                cmdLine.Start();
+                Thread launchThread = new Thread(new ThreadStart(threadedITPHandle));
+                launchThread.Start();
                 // Join only stops waiting; if the constructor is still blocked, the thread keeps
                 // running and may assign apiITP later.
-                cmdLine.Join(9000); //wait up to 9 secs for thread to execute else continue.
+                launchThread.Join(9000); //wait up to 9 secs for thread to execute else continue.
                 if (apiITP == null)
                 {
                     // Reached only when construction did not finish within the timeout; every
@@ -39,9 +39,9 @@ namespace AutomateBWD
                         proc.Kill();
                         Thread.Sleep(9000);
                     }
-                    cmdLine = new Thread(new ThreadStart(threadedITPHandel));
-                    cmdLine.Start();
-                    cmdLine.Join(3000); //wait up to 3 secs for thread to execute else continue.
+                    launchThread = new Thread(new ThreadStart(threadedITPHandle));
+                    launchThread.Start();
+                    launchThread.Join(3000); //wait up to 3 secs for thread to execute else continue.
                 }
 
                 try
@@ -268,7 +268,7 @@ namespace AutomateBWD
             }
 
             string results = p.ItpGet();
-            p.ExecuteCommand(NL); //just to clear. next batch need emprt prev and ready to execute.
+            p.ExecuteCommand(NL); //just to clear. next batch need empty prev and ready to execute.
         }
 
         static string NL = System.Environment.NewLine;
