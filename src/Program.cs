@@ -158,23 +158,17 @@ namespace AutomateBWD
 
         private void ExecuteCommand(string cmd, ref string[] recBuf)
         {
-            string prevBuf;
-            string result = "";
-
-            prevBuf = ItpGet();
+            ItpGet();
             ItpExecuteCmd(cmd);
             ItpExecuteCmd(NL);
-            result = ItpGet();
-            recBuf = result.Split('\n');
+            recBuf = ItpGet().Split('\n');
         }
 
         public void ExecuteCommand(string cmd)
         {
             try
             {
-                string prevBuf;
-                string result = "";
-                prevBuf = ItpGet();
+                ItpGet();
                 ItpExecuteCmd(cmd);
             }
             catch (System.Exception ex)
@@ -227,21 +221,17 @@ namespace AutomateBWD
             string cmdType = args[0];
             string cmd = "";
             string outFile = "";
-            
-            string[] prevBuf;
-            int i = 0;
             int n = args.Length;
             if (cmdType == "cmd")
             {
                 outFile = args[1];
-                string outPrev;
                 // Reading the output here fetches whatever is left over before the new command
                 // runs.
-                outPrev = p.ItpGet();
+                p.ItpGet();
 
                 // Collects args from index 3 up to but not including the last one, each followed
                 // by a space; with fewer than five args the command is empty.
-                for (i = 3; i < n - 1; i++)
+                for (int i = 3; i < n - 1; i++)
                 {
                     cmd += args[i] + " ";
                 }
@@ -260,14 +250,13 @@ namespace AutomateBWD
             {
                 
                 outFile = args[1];
-                string outPrev;
-                outPrev = p.ItpGet();
+                p.ItpGet();
                 // The path from args[1] is placed inside double quotes, so a path that contains a
                 // quote breaks the include command.
                 p.ExecuteCommand("include \""+outFile+"\" nolog");
             }
 
-            string results = p.ItpGet();
+            p.ItpGet();
             p.ExecuteCommand(NL); //just to clear. next batch need empty prev and ready to execute.
         }
 
